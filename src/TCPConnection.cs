@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Reflection;
@@ -7,14 +8,14 @@ using System.Diagnostics;
 
 namespace VRSketchRhino
 {
-    class LocalConnection : Connection
+    class TCPConnection : Connection
     {
         private const int PORT = 17352;
         private Socket sock;
 
         // Try to connect to a VRSketch process already running; or if that
         // isn't there, start a new one and connect to that.
-        public LocalConnection()
+        public TCPConnection()
         {
             try
             {
@@ -25,6 +26,29 @@ namespace VRSketchRhino
                 // Only a SocketException from the first attempt leads to a launch; any other error
                 // reaches the caller.
                 LaunchVRSketchProcessAndOpenLocalSock();
+            }
+        }
+
+        private TCPConnection(EndPoint endpoint)
+        {
+            OpenLocalSock(endpoint);
+        }
+
+        /// Connects to the VR app on this computer; false when nothing accepts the connection.
+        public static bool TryConnectLocalhost(out Connection connection) =>
+            TryConnect(new IPEndPoint(IPAddress.Loopback, PORT), out connection);
+
+        public static bool TryConnect(EndPoint endpoint, out Connection connection)
+        {
+            try
+            {
+                connection = new TCPConnection(endpoint);
+                return true;
+            }
+            catch (SocketException)
+            {
+                connection = null;
+                return false;
             }
         }
 
@@ -63,12 +87,15 @@ namespace VRSketchRhino
             }
         }
 
-        private void OpenLocalSock()
+        private void OpenLocalSock(EndPoint endpoint = null)
         {
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sock.Blocking = true;
             // The port must match the one the sketching application listens on.
-            sock.Connect("127.0.0.1", PORT);
+            if (endpoint == null)
+                sock.Connect("127.0.0.1", PORT);
+            else
+                sock.Connect(endpoint);
             Thread thr = new Thread(ReaderThread);
             thr.Start();
         }
@@ -102,6 +129,7 @@ namespace VRSketchRhino
             {
                 sock.Close();
             }
+            IsClosed = true;
         }
 
         protected override void SendAll(byte[] bytes)
