@@ -23,10 +23,10 @@ namespace VRSketchRhino
         /// Opens the link in the background, then runs on_open on the UI thread.
         public void Connect(Action on_open)
         {
-            ConnectAndReadUntilClosed(on_open);
+            _ = ConnectAndReadUntilClosed(on_open);
         }
 
-        async void ConnectAndReadUntilClosed(Action on_open)
+        async Task ConnectAndReadUntilClosed(Action on_open)
         {
             try
             {
