@@ -70,8 +70,8 @@ namespace VRSketchRhino
             message["removed_cdef_ids"] = diff.removed_cdef_ids;
 
             // The next update waits until this one has gone out.
-            var wait = update_tracker.WaitUntilTriggeredBeforeSendingMore();
             connection.SendMessage(message);
+            var wait = update_tracker.WaitUntilTriggeredBeforeSendingMore();
             connection.WhenSent(() => update_tracker.Triggering(wait));
         }
 

@@ -86,11 +86,7 @@ public class PlugInTests : IDisposable
         return material;
     }
 
-    int AddHiddenLayer()
-    {
-        var layer = new Layer { Name = "hidden", IsVisible = false };
-        return doc.Layers.Add(layer);
-    }
+    int AddHiddenLayer() => doc.Layers.Add(new Layer { Name = "hidden", IsVisible = false });
 
     static void RequireNetworkNamespace() =>
         Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(i => i.NetworkInterfaceType == NetworkInterfaceType.Loopback),

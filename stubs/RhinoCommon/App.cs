@@ -90,8 +90,8 @@ namespace Rhino.ApplicationSettings
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
-    public enum RunMode { Interactive, Scripted }
+    public enum Result { Success, Failure }
+    public enum RunMode { Interactive }
 
     public abstract class Command
     {
@@ -103,7 +103,7 @@ namespace Rhino.Commands
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success, ErrorNoDialog }
 
     public abstract class PlugIn
     {

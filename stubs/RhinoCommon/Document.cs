@@ -131,8 +131,8 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects.Tables
 {
-    public enum MaterialTableEventType { Added, Deleted, Modified, Current }
-    public enum InstanceDefinitionTableEventType { Added, Deleted, Modified }
+    public enum MaterialTableEventType { Added, Modified, Current }
+    public enum InstanceDefinitionTableEventType { Added, Deleted }
 
     public class MaterialTableEventArgs(MaterialTableEventType type) : EventArgs
     {

@@ -95,10 +95,10 @@ namespace Rhino.Render
     /// A bitmap, row by row from the bottom.
     public class RenderTexture(int width, int height, Color4f[] pixels)
     {
-        public enum TextureGeneration { Allow, Skip, Disallow }
+        public enum TextureGeneration { Skip }
 
         [Flags]
-        public enum TextureEvaluatorFlags { Normal = 0, DisableLocalMapping = 1, DisableAdjustment = 2, DisableProjectionChange = 4 }
+        public enum TextureEvaluatorFlags { DisableLocalMapping = 1, DisableAdjustment = 2, DisableProjectionChange = 4 }
 
         public void PixelSize(out int u, out int v, out int w)
         {
