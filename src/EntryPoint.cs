@@ -71,12 +71,13 @@ namespace VRSketchRhino
                     if (process.HasExited)
                     {
                         RhinoApp.WriteLine("Failed to start or connect to the Unity subprocess: " + path);
+                        process.Dispose();
                         return;
                     }
                 }
                 while (!TCPConnection.TryConnectLocalhost(out connection));
-                // The Process handle is released only on the success path; the child process
-                // itself keeps running.
+                // The Process handle is released on either path; the child process itself keeps
+                // running.
                 process.Dispose();
             }
 
@@ -191,7 +192,7 @@ namespace VRSketchRhino
                     SetSetting("demo_key", demoKey);
                 }
 
-                FormUrlEncodedContent postBody = new FormUrlEncodedContent(new[]
+                using FormUrlEncodedContent postBody = new FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string, string>("ejjy", demoKey),
                     new KeyValuePair<string, string>("count", "1"),
@@ -199,14 +200,14 @@ namespace VRSketchRhino
                     new KeyValuePair<string, string>("ver", TELEMETRY_VERSION_ID.ToString())
                 });
 
-                var client = new System.Net.Http.HttpClient();
+                using var client = new System.Net.Http.HttpClient();
                 client.BaseAddress = new Uri("http://api.telemetry.example");
                 try
                 {
                     // Blocks the calling UI thread until the POST completes. The timestamp is only
                     // advanced when no exception is thrown, so network failures retry on the next
                     // run; any HTTP status counts as sent.
-                    var response = client.PostAsync("/users/refresh", postBody).Result;
+                    using var response = client.PostAsync("/users/refresh", postBody).Result;
                     SetSettingDouble("last_used_timestamp", unixTimestamp);
                 }
                 catch

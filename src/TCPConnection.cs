@@ -92,10 +92,18 @@ namespace VRSketchRhino
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sock.Blocking = true;
             // The port must match the one the sketching application listens on.
-            if (endpoint == null)
-                sock.Connect("127.0.0.1", PORT);
-            else
-                sock.Connect(endpoint);
+            try
+            {
+                if (endpoint == null)
+                    sock.Connect("127.0.0.1", PORT);
+                else
+                    sock.Connect(endpoint);
+            }
+            catch (SocketException)  // a failed attempt closes its socket before the caller retries
+            {
+                sock.Close();
+                throw;
+            }
             Thread thr = new Thread(ReaderThread);
             thr.Start();
         }

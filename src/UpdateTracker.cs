@@ -260,11 +260,12 @@ namespace VRSketchRhino
                         qmat.material_def.SetTextured(tex_w, tex_h);
                         // For a textured material the base colour is one sample of the texture
                         // evaluated at its centre (0.5, 0.5, 0.5).
-                        base_color = rsrc_tex.CreateEvaluator(
+                        using var evaluator = rsrc_tex.CreateEvaluator(
                             RenderTexture.TextureEvaluatorFlags.DisableLocalMapping |
                             RenderTexture.TextureEvaluatorFlags.DisableAdjustment |
                             RenderTexture.TextureEvaluatorFlags.DisableProjectionChange
-                        ).GetColor(new Point3d(0.5, 0.5, 0.5),   // always supply this
+                        );
+                        base_color = evaluator.GetColor(new Point3d(0.5, 0.5, 0.5),   // always supply this
                                    new Vector3d(1.0, 1.0, 1.0),
                                    new Vector3d(1.0, 1.0, 1.0));
                         qmat._pending_rtex = rsrc_tex;

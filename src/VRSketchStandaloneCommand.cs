@@ -76,7 +76,7 @@ namespace VRSketchRhino
 
         EndPoint LookForQuestOnLocalNetwork(string quest_id)
         {
-            var listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             listener.EnableBroadcast = true;
             listener.Bind(new IPEndPoint(IPAddress.Any, 0));
 

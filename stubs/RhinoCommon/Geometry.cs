@@ -113,8 +113,9 @@ namespace Rhino.Render
             pixels[Math.Clamp((int)(uvw.Y * height), 0, height - 1) * width + Math.Clamp((int)(uvw.X * width), 0, width - 1)]);
     }
 
-    public class TextureEvaluator(Func<Point3d, Color4f> sample)
+    public class TextureEvaluator(Func<Point3d, Color4f> sample) : IDisposable
     {
         public Color4f GetColor(Point3d uvw, Vector3d duvwdx, Vector3d duvwdy) => sample(uvw);
+        public void Dispose() { }
     }
 }

@@ -38,6 +38,7 @@ switch (role)
                     message.SetLength(0);
                 }
             }
+            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
             Console.WriteLine($"{name}: connection closed");
         });
         break;
