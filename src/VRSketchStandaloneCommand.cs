@@ -146,8 +146,8 @@ namespace VRSketchRhino
             
             // Reached only when the headset was not found on the local network or the TCP connect
             // failed; the model then goes through the cloud relay.
-            var conn0 = new WebSockConnection(quest_id);
-            conn = conn0;
+            var relay_conn = new WebSockConnection(quest_id);
+            conn = relay_conn;
 
             // Captures conn, so it sends over whichever connection was assigned before it runs.
             void DoTheActualInitialConnection()
@@ -157,7 +157,7 @@ namespace VRSketchRhino
             }
 
             // The send runs from the relay connection's callback rather than immediately.
-            conn0.Connect(DoTheActualInitialConnection);
+            relay_conn.Connect(DoTheActualInitialConnection);
 
         }
     }
