@@ -83,8 +83,8 @@ namespace VRSketchRhino
             var broadcast_endpoint = new IPEndPoint(IPAddress.Broadcast, 17352);
             // The discovery and response signatures are the first 8 bytes of each datagram, and a
             // reply carries the 6-character Quest ID right after its signature.
-            var sig1 = new byte[]{ 0x7b, 0xfc, 0xb2, 0xeb, 0x1e, 0x6e, 0xbb, 0x53 }; // Discovery
-            var sig2 = new byte[]{ 0x6a, 0x68, 0x6c, 0xcc, 0x5e, 0xbd, 0xaa, 0xd6 }; // Response
+            var discovery_sig = new byte[]{ 0x7b, 0xfc, 0xb2, 0xeb, 0x1e, 0x6e, 0xbb, 0x53 };
+            var response_sig = new byte[]{ 0x6a, 0x68, 0x6c, 0xcc, 0x5e, 0xbd, 0xaa, 0xd6 };
 
             var incoming_buf = new byte[512];
             var sockets = new List<Socket>();
@@ -95,7 +95,7 @@ namespace VRSketchRhino
             {
                 if (i % 3 == 0)
                 {
-                    listener.SendTo(sig1, SocketFlags.None, broadcast_endpoint);
+                    listener.SendTo(discovery_sig, SocketFlags.None, broadcast_endpoint);
                 }
                 System.Threading.Thread.Sleep(100 + i * 10);
                 // Drains every datagram already queued; a zero timeout in Select polls without
@@ -117,7 +117,7 @@ namespace VRSketchRhino
                     // minimum; shorter or foreign datagrams are skipped and draining continues.
                     if (recv_len < 14)
                         continue;
-                    if (!sig2.SequenceEqual(incoming_buf.Take(8)))
+                    if (!response_sig.SequenceEqual(incoming_buf.Take(8)))
                         continue;
                     var incoming_quest_id = new string(incoming_buf.Skip(8).Take(6).Select(n => (char)n).ToArray());
                     if (incoming_quest_id == quest_id)
