@@ -10,7 +10,7 @@ namespace VRSketchRhino
 {
     class TCPConnection : Connection
     {
-        private const int PORT = 17352;
+        public const int PORT = 17352;
         private Socket sock;
 
         // Try to connect to a VRSketch process already running; or if that

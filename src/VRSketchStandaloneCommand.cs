@@ -80,7 +80,7 @@ namespace VRSketchRhino
             listener.EnableBroadcast = true;
             listener.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-            var broadcast_endpoint = new IPEndPoint(IPAddress.Broadcast, 17352);
+            var broadcast_endpoint = new IPEndPoint(IPAddress.Broadcast, TCPConnection.PORT);
             // The discovery and response signatures are the first 8 bytes of each datagram, and a
             // reply carries the 6-character Quest ID right after its signature.
             var discovery_sig = new byte[]{ 0x7b, 0xfc, 0xb2, 0xeb, 0x1e, 0x6e, 0xbb, 0x53 };
