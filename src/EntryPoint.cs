@@ -59,7 +59,7 @@ namespace VRSketchRhino
                 // assembly, and its file name carries the same version as VRSKETCH_EXE_VERSION.
                 string path = System.IO.Path.Combine(
                     System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
-                    @"VRSketch", "VRSketch20.0.0.exe");
+                    @"VRSketch", "VRSketch" + VRSketchRhinoPlugin.VRSKETCH_EXE_VERSION + ".exe");
                 RhinoApp.WriteLine("Starting: " + path);
                 var process = System.Diagnostics.Process.Start(path);
                 // Poll every 300 ms until the new process accepts a connection; the only other
