@@ -125,7 +125,7 @@ namespace VRSketchRhino
             var rtex = qmat._pending_rtex;
             qmat._pending_rtex = null;
             rtex.PixelSize(out int width, out int height, out int _);
-            var evaluator = rtex.CreateEvaluator(RenderTexture.TextureEvaluatorFlags.DisableLocalMapping |
+            using var evaluator = rtex.CreateEvaluator(RenderTexture.TextureEvaluatorFlags.DisableLocalMapping |
                 RenderTexture.TextureEvaluatorFlags.DisableAdjustment |
                 RenderTexture.TextureEvaluatorFlags.DisableProjectionChange);
             var rgba = new byte[width * height * 4];
